@@ -1,0 +1,8 @@
+namespace LanveLio
+{
+	internal enum CreativeOrientation
+	{
+		Portrait,
+		Landscape
+	}
+}

@@ -1,0 +1,9 @@
+namespace LanveLio
+{
+	internal enum InterstitialEventType
+	{
+		Displayed,
+		Clicked,
+		Closed
+	}
+}
