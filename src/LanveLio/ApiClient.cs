@@ -41,6 +41,11 @@ namespace LanveLio
 					m_HttpClient.Post(requestPath, Serializer.SerializeFromJson(startSessionData), "application/json",
 					                  Util.TryCatchResponse((data, error) =>
 					                  {
+						// Ends the start, failed or not, so that a failed one can be tried again.
+						lock (m_SessionLock)
+						{
+							m_StartInProgress = false;
+						}
 						if (Util.CheckWebResponse(requestPath, data, error, callback))
 						{
 							JsonObject jsonResponse;

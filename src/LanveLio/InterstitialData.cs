@@ -74,26 +74,25 @@ namespace LanveLio
 		{
 			interstitialId = info.GetString("interstitialId");
 			targetUrl = info.GetString("targetUrl");
-			// The creatives may not be filled in yet while this runs, so their keys are stored too.
-			var keys = (string[])info.GetValue("keys", typeof(string[]));
-			var values = (CreativeData[])info.GetValue("creatives", typeof(CreativeData[]));
 			creatives = new Dictionary<string, CreativeData>();
-			for (var i = 0; i < keys.Length; i++)
+			var count = info.GetInt32("count");
+			for (var i = 0; i < count; i++)
 			{
-				creatives[keys[i]] = values[i];
+				creatives[info.GetString("key" + i)] = (CreativeData)info.GetValue("creative" + i, typeof(CreativeData));
 			}
 		}
 
 		public void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
-			var keys = new string[creatives.Count];
-			var values = new CreativeData[creatives.Count];
-			creatives.Keys.CopyTo(keys, 0);
-			creatives.Values.CopyTo(values, 0);
 			info.AddValue("interstitialId", interstitialId);
 			info.AddValue("targetUrl", targetUrl);
-			info.AddValue("keys", keys, typeof(string[]));
-			info.AddValue("creatives", values, typeof(CreativeData[]));
+			info.AddValue("count", creatives.Count);
+			var i = 0;
+			foreach (var creative in creatives)
+			{
+				info.AddValue("key" + i, creative.Key);
+				info.AddValue("creative" + i++, creative.Value, typeof(CreativeData));
+			}
 		}
 
 		public void Dispose()
