@@ -34,7 +34,7 @@ namespace BrinoRo
 
 		static string RemoveAlphaChars(string version)
 		{
-			return Regex.Replace(version, "[a-zA-Z]+", string.Empty);
+			return Regex.Replace(version, "[a-zA-Z].*", string.Empty);
 		}
 
 		public sealed class Ads : AdsComponent {}
