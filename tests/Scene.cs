@@ -29,13 +29,24 @@ static class Scene
 
 	static Scene()
 	{
-		var probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
+		port = FreePort();
 		new AdServer(port, kAppId, kAppSignature).Start();
 		Console.SetOut(s_Writer);
 		Application.temporaryCachePath = Path.Combine(Path.GetTempPath(), "BrinoRo.Tests");
+	}
+
+	public static string endPoint
+	{
+		get { return "http://127.0.0.1:" + port + "/"; }
+	}
+
+	public static int FreePort()
+	{
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		var free = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		return free;
 	}
 
 	/// <summary>
@@ -56,7 +67,7 @@ static class Scene
 		var resources = Path.Combine(AppContext.BaseDirectory, "Resources");
 		Directory.CreateDirectory(resources);
 		File.WriteAllText(Path.Combine(resources, "BrinoRo.json"), string.Format(
-			"{{\"apiEndPoint\": \"http://127.0.0.1:{0}/\", \"appId\": \"{1}\", \"appSignature\": \"{2}\"}}", port, appId, kAppSignature));
+			"{{\"apiEndPoint\": \"{0}\", \"appId\": \"{1}\", \"appSignature\": \"{2}\"}}", endPoint, appId, kAppSignature));
 		Application.platform = platform;
 		Application.unityVersion = "4.3.4f1";
 		Screen.width = 1024;
