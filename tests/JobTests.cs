@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using BrinoRo;
 using UnityEngine;
 using Xunit;
@@ -37,10 +38,11 @@ public class JobTests
 		Scene.New();
 		Cloud.Ads.CacheInterstitial("first");
 		Scene.RunUntil(2);
+		var mark = Scene.output.Length;
 		Cloud.Ads.ShowInterstitial("first");
 		Assert.Equal("onShowInterstitialSuccess first", Scene.RunUntil(3)[2]);
 		Assert.Equal(0f, Time.timeScale);
-		Assert.Matches("Event displayed of interstitial [0-9a-f]+ from source", Scene.output);
+		Assert.Matches("Event displayed of interstitial [0-9a-f]+ from source", Scene.output.Substring(mark));
 
 		Cloud.Ads.ShowInterstitial("second");
 		Assert.Equal("onShowInterstitialError Interstitial already shown", Scene.RunUntil(4)[3]);
@@ -52,18 +54,23 @@ public class JobTests
 		Scene.New();
 		Cloud.Ads.ShowInterstitial("first");
 		Scene.RunUntil(3);
+		var mark = Scene.output.Length;
 		Engine.Tap(kCloseX, kCloseY);
 		Assert.Equal("onHideInterstitialSuccess first", Scene.RunUntil(4)[3]);
 		Assert.Equal(1f, Time.timeScale);
+		Assert.DoesNotContain("Event clicked", Scene.output.Substring(mark));
 
 		Cloud.Ads.ShowInterstitial();
 		Scene.RunUntil(6);
 		var id = Scene.events[5].Split(' ')[1];
+		mark = Scene.output.Length;
 		Engine.Tap(kBodyX, kBodyY);
 		Assert.Equal("onHideInterstitialSuccess " + id, Scene.RunUntil(7)[6]);
-		Assert.Matches("Event clicked of interstitial ([0-9a-f]+) from source", Scene.output);
-		Scene.RunUntil(() => Scene.output.Contains("Application.OpenURL"));
-		Assert.Matches("Application.OpenURL: http://127.0.0.1:[0-9]+/landing/[0-9a-f]+", Scene.output);
+		Scene.RunUntil(() => Scene.output.Substring(mark).Contains("Application.OpenURL"));
+		var clicked = Scene.output.Substring(mark);
+		var interstitialId = Regex.Match(clicked, "Event clicked of interstitial ([0-9a-f]+) from source").Groups[1].Value;
+		Assert.NotEmpty(interstitialId);
+		Assert.Contains("Application.OpenURL: " + Scene.endPoint + "landing/" + interstitialId, clicked);
 		Assert.Equal(1f, Time.timeScale);
 	}
 
