@@ -21,7 +21,6 @@ static class Scene
 
 	public static readonly int port;
 	public static readonly List<string> events = new List<string>();
-	public static Exception lastError;
 
 	static readonly StringWriter s_Output = new StringWriter();
 	static readonly TextWriter s_Writer = TextWriter.Synchronized(s_Output);
@@ -74,7 +73,6 @@ static class Scene
 		Screen.height = 768;
 		Time.timeScale = 1f;
 		events.Clear();
-		lastError = null;
 		s_Scene = new GameObject();
 		s_Scene.AddComponent<Cloud.Ads>();
 		if (listen)
@@ -110,7 +108,6 @@ static class Scene
 
 	static void Error(string callback, Exception error)
 	{
-		lastError = error;
 		events.Add(callback + " " + error.Message);
 	}
 }
