@@ -17,6 +17,8 @@ public class JobTests
 		Scene.New();
 		Cloud.Ads.StartSession();
 		Assert.Equal(new[] { "onStartSessionSuccess" }, Scene.RunUntil(1));
+		// The plug-in checks certificates on its own requests alone.
+		Assert.Null(System.Net.ServicePointManager.ServerCertificateValidationCallback);
 	}
 
 	[Fact]
@@ -72,6 +74,12 @@ public class JobTests
 		Assert.NotEmpty(interstitialId);
 		Assert.Contains("Application.OpenURL: " + Scene.endPoint + "landing/" + interstitialId, clicked);
 		Assert.Equal(1f, Time.timeScale);
+
+		// Once hidden, two shows in a row: the second is refused while the first still loads.
+		Cloud.Ads.ShowInterstitial("second");
+		Cloud.Ads.ShowInterstitial("third");
+		Assert.Equal(new[] { "onShowInterstitialError Interstitial already shown", "onCacheInterstitialSuccess second", "onShowInterstitialSuccess second" },
+			Scene.RunUntil(10).GetRange(7, 3));
 	}
 
 	[Fact]

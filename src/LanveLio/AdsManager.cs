@@ -31,6 +31,7 @@ namespace LanveLio
         private Messenger m_Messenger;
         private Queue<string> m_GeneratedIds;
         private bool m_PauseOnShow;
+        private bool m_ShowInProgress;
 
         /// <summary>
         /// Counts fetches in flight that will end in a cache entry, so concurrent requests cannot
@@ -255,14 +256,17 @@ namespace LanveLio
 
         private IEnumerator BeginShowInterstitial(Api entryApi, string id, bool generated, Response response)
         {
-            // Only one interstitial may be visible; checked before any session or download work.
-            if (m_Controller.interstitialVisible)
+            // Only one interstitial may be visible or on its way; checked before any session or
+            // download work, and held until this show has its interstitial.
+            if (m_Controller.interstitialVisible || m_ShowInProgress)
             {
                 m_Messenger.SendError(onShowInterstitialError, new InvalidOperationException("Interstitial already shown"));
                 yield break;
             }
 
+            m_ShowInProgress = true;
             yield return StartCoroutine(BeginCacheInterstitial(entryApi, id, generated, response));
+            m_ShowInProgress = false;
             if (response.errorOccurred)
             {
                 yield break;

@@ -14,9 +14,14 @@ namespace LanveLio
             0xD6, 0x6D, 0x40, 0xC6, 0xDD, 0x2F, 0xB1, 0x9C, 0x54, 0x36
         };
 
+        /// <summary>
+        /// Set on each request of HttpClient, so other TLS connections in the game keep their own checks.
+        /// </summary>
+        public static RemoteCertificateValidationCallback callback { get; private set; }
+
         public static void Initialize()
         {
-            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Validate;
+            callback = (RemoteCertificateValidationCallback)Validate;
         }
 
         private static bool Validate(object sender, X509Certificate baseCert, X509Chain chain, SslPolicyErrors errors)
@@ -52,7 +57,8 @@ namespace LanveLio
                 }
             }
 
-			var success = chainSecure ? false : certValid;
+			var nameMismatch = (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0;
+			var success = chainSecure || nameMismatch ? false : certValid;
 			var resultString = string.Format("SSL certificate validation {0}: {1} [ {2}] {3}", success ? "succeeded" : "failed", errors, statusInfo, certValid);
 			if (success)
 			{

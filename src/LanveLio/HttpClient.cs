@@ -48,7 +48,7 @@ namespace LanveLio
 
 		private void Send(string method, string path, byte[] body, string contentType, ResponseCallback callback)
 		{
-			var thread = new Thread(() => Request(method, GetUrl(path), body, contentType, callback));
+			var thread = new Thread(() => Request(method, path, body, contentType, callback));
 			thread.IsBackground = true;
 			thread.Start();
 		}
@@ -57,19 +57,20 @@ namespace LanveLio
 		/// A response ends through Util.CompleteWebResponse; a WebException that carries one ends
 		/// with its body and the exception; any other failure with null data.
 		/// </summary>
-		private void Request(string method, string url, byte[] body, string contentType, ResponseCallback callback)
+		private void Request(string method, string path, byte[] body, string contentType, ResponseCallback callback)
 		{
 			HttpWebResponse response = null;
 			byte[] responseBody = null;
 			Exception error = null;
 			try
 			{
-				var request = (HttpWebRequest)WebRequest.Create(url);
+				var request = (HttpWebRequest)WebRequest.Create(GetUrl(path));
 				request.Method = method;
 				request.Timeout = requestTimeoutMs;
 				request.ReadWriteTimeout = requestTimeoutMs;
 				request.UserAgent = userAgent;
 				request.Accept = apiVersionMimeType;
+				request.ServerCertificateValidationCallback = CertificateValidator.callback;
 				if (m_Authorization != null)
 				{
 					request.Headers[HttpRequestHeader.Authorization] = m_Authorization;
