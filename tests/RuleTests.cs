@@ -17,7 +17,7 @@ public class RuleTests
 	[Theory]
 	[InlineData(404, "{\"message\": \"Unknown source\", \"details\": [\"a\", \"b\"]}", "Unknown source (sources,404): #a,b")]
 	[InlineData(500, "not json", "Internal Server Error (sources,500): #not json")]
-	[InlineData(401, "{}", "Unknown \"App Id\" or invalid \"App Signature\" (sources,401): #System.Net.HttpWebResponse")]
+	[InlineData(401, "{}", "Unknown \"App Id\" or invalid \"App Signature\" (sources,401): #{}")]
 	public void An_error_response_becomes_a_ServiceException(int status, string body, string message)
 	{
 		var port = Scene.FreePort();

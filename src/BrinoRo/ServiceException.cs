@@ -76,7 +76,7 @@ namespace BrinoRo
 			}
 			if (details == null)
 			{
-				details = webResponse.ToString();
+				details = responseBody == null ? webResponse.StatusDescription : System.Text.Encoding.UTF8.GetString(responseBody, 0, Math.Min(responseBody.Length, kMaxGenericDetailsLength));
 			}
 			
 			// Create new exception.

@@ -212,6 +212,14 @@ namespace LanveLio
 				{
 					error = new TimeoutException("Image download timed out");
 				}
+				else
+				{
+					// Every handle is set, so no late download uses them any more.
+					foreach (var waitHandle in waitHandles)
+					{
+						waitHandle.Close();
+					}
+				}
 				Log.Debug("Finished waiting for image download");
 				Util.CompleteRequest(interstitial, error, callback);
 			}
