@@ -14,9 +14,9 @@ namespace LanveLio
         /// Built-in defaults; ReadConfig overwrites any of these that the bundled config file
         /// supplies, and CheckConfig rejects empty or non-positive values afterwards.
         /// </summary>
-        private string apiEndPoint = "https://adserver.example";
-        private string cacheDirectoryName = "CachedInterstitials";
-        private int requestTimeoutMs = 15000;
+        private string apiEndPoint = CloudConstants.kAdsApiEndPoint;
+        private string cacheDirectoryName = CloudConstants.kAdsCacheDirectoryName;
+        private int requestTimeoutMs = CloudConstants.kAdsRequestTimeoutMs;
         #pragma warning disable 0414 // assigned but its value is never used
         public string appId;
         public string appSignature;
