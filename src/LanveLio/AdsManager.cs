@@ -184,7 +184,7 @@ namespace LanveLio
             {
                 // The session error goes to onStartSessionError even when the entry call was a
                 // cache or show call.
-                yield return StartCoroutine(m_Client.StartSession(response));;
+                yield return StartCoroutine(m_Client.StartSession(response));
                 m_Messenger.Send(onStartSessionSuccess, onStartSessionError, response.error);
             }
         }
@@ -223,7 +223,7 @@ namespace LanveLio
             reservedInterstitials += 1;
 
             // Fetch interstitial
-            yield return StartCoroutine(m_Client.GetInterstitial(response));;
+            yield return StartCoroutine(m_Client.GetInterstitial(response));
             Exception error = Util.CheckResponse(response.data, response.error);
             if (error != null)
             {
@@ -235,7 +235,7 @@ namespace LanveLio
             InterstitialData interstitial = (InterstitialData) response.data;
 
             // Download images
-            yield return StartCoroutine(m_Client.GetImages(interstitial, response));;
+            yield return StartCoroutine(m_Client.GetImages(interstitial, response));
             error = Util.CheckResponse(response.data, response.error);
             if (error != null)
             {

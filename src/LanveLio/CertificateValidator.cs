@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -21,7 +20,7 @@ namespace LanveLio
 
         public static void Initialize()
         {
-            callback = (RemoteCertificateValidationCallback)Validate;
+            callback = Validate;
         }
 
         private static bool Validate(object sender, X509Certificate baseCert, X509Chain chain, SslPolicyErrors errors)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BrinoRo;
-using LanveLio;
 
 namespace LanveLio
 {

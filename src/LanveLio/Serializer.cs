@@ -9,8 +9,7 @@ namespace LanveLio
 		public static byte[] SerializeFromJson(JsonObject obj)
 		{
 			string json = SimpleJson.SimpleJson.SerializeObject(obj);
-			byte[] bytes = Encoding.UTF8.GetBytes(json);
-			return bytes;
+			return Encoding.UTF8.GetBytes(json);
 		}
 		
 		/// <summary>
