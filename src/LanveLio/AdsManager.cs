@@ -370,9 +370,9 @@ namespace LanveLio
             }
         }
 
-        private string GetCacheKey(string location)
+        private string GetCacheKey(string id)
         {
-            return Util.TrimWhitespace(location);
+            return Util.TrimWhitespace(id);
         }
 
         private string AddInterstitialId()

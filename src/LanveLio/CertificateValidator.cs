@@ -33,7 +33,7 @@ namespace LanveLio
 
 			var statusInfo = new StringBuilder();
 			var certValid = false;
-			var chainSecure = false;
+			var chainInsecure = false;
             foreach (var element in chain.ChainElements)
             {
                 var cert = element.Certificate;
@@ -51,13 +51,13 @@ namespace LanveLio
                         status.Status != X509ChainStatusFlags.OfflineRevocation &&
                         status.Status != X509ChainStatusFlags.UntrustedRoot)
                     {
-                        chainSecure = true;
+                        chainInsecure = true;
                     }
                 }
             }
 
 			var nameMismatch = (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0;
-			var success = chainSecure || nameMismatch ? false : certValid;
+			var success = chainInsecure || nameMismatch ? false : certValid;
 			var resultString = string.Format("SSL certificate validation {0}: {1} [ {2}] {3}", success ? "succeeded" : "failed", errors, statusInfo, certValid);
 			if (success)
 			{

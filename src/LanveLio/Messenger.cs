@@ -126,28 +126,28 @@ namespace LanveLio
 	    /// </summary>
 	    static DataCallback<object> EventToDataCallback(EventCallback method)
 	    {
-	        DataCallback<object> dcsm = null;
+	        DataCallback<object> dataCallback = null;
 	        if (method != null)
 	        {
-	            dcsm = delegate(object unused)
+	            dataCallback = delegate(object unused)
 	            {
 	                method();
 	            };
 	        }
-	        return dcsm;
+	        return dataCallback;
 	    }
 	
 	    static DataCallback<Exception> ErrorToDataCallback(ErrorCallback method)
 	    {
-	        DataCallback<Exception> decm = null;
+	        DataCallback<Exception> dataCallback = null;
 	        if (method != null)
 	        {
-	            decm = delegate(Exception err)
+	            dataCallback = delegate(Exception err)
 	            {
 	                method(err);
 	            };
 	        }
-	        return decm;
+	        return dataCallback;
 	    }
 	}
 }

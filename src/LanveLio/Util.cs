@@ -79,8 +79,8 @@ namespace LanveLio
                         // gives 2.7 by 4.8 inches, a diagonal of about 5.5, so phone.
                         var height = Screen.height / Screen.dpi;
                         var width = Screen.width / Screen.dpi;
-                        var diameter = Mathf.Sqrt(Mathf.Pow(width, 2) + Mathf.Pow(height, 2));
-                        m_HandheldType = diameter >= kMinTabletScreenInches ? kDisplayClassTablet : kDisplayClassPhone;
+                        var diagonal = Mathf.Sqrt(Mathf.Pow(width, 2) + Mathf.Pow(height, 2));
+                        m_HandheldType = diagonal >= kMinTabletScreenInches ? kDisplayClassTablet : kDisplayClassPhone;
                     }
                     else
                     {
