@@ -34,7 +34,6 @@ namespace BrinoRo
 					if (json.TryGetValue("message", out fieldValue) && fieldValue != null)
 					{
 						message = fieldValue.ToString();
-						fieldValue = null;
 						// Details are read only when a message was found. Array entries are joined
 						// with commas, so ["a","b"] gives "a,b".
 						if (json.TryGetValue("details", out fieldValue) && fieldValue != null)

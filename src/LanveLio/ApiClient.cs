@@ -185,15 +185,14 @@ namespace LanveLio
 						}
 						foreach (var image in creative.images.Values)
 						{
-							var imageCopy = image;
-							httpClient.Get(imageCopy.url, Util.TryCatchResponse((imageData, imageError) =>
+							httpClient.Get(image.url, Util.TryCatchResponse((imageData, imageError) =>
 							{
 								var success = Util.CheckResponse(imageData, imageError, callback, false);
 								lock (waitHandles)
 								{
 									if (success)
 									{
-										imageCopy.data = (byte[])imageData;
+										image.data = (byte[])imageData;
 									}
 									else
 									{
