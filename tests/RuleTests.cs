@@ -10,7 +10,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The rules that the jobs rest on.
+/// The rules that the static API rests on.
 /// </summary>
 public class RuleTests
 {

@@ -1,4 +1,4 @@
-// Stand-in for the ad server that the plug-in talks to: it serves the wire format of the plan
+// Stand-in for the ad server that the plug-in talks to: it answers the requests of ApiClient
 // from what each request carries, on 127.0.0.1 at the port from its command line, and accepts
 // one app id and signature. Its images are blank placeholder PNGs.
 using System;

@@ -5,9 +5,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// One test a job, through the static API of the Cloud.Ads component.
+/// One test for each call a game makes through the static API of the Cloud.Ads component.
 /// </summary>
-public class JobTests
+public class ApiTests
 {
 	const float kCloseX = 737, kCloseY = 239, kBodyX = 512, kBodyY = 384;
 
